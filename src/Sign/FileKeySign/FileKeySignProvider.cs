@@ -211,7 +211,7 @@ namespace FenreNia.Sign.FileKeySign
 				{
 					resCode = IEUSignCP.SignData(request.ContentToSign, out signature);
 				}
-				else if (request.Mode == SignMode.SignWithAttachedContent)
+				else if (request.Mode == SignMode.Full)
 				{
 					resCode = IEUSignCP.SignDataInternal(isAttachedSAN: true, request.ContentToSign,
 						out signature);

@@ -2,11 +2,14 @@ namespace FenreNia.Integration.ApiClient.Enums
 {
     public enum ApiClientHttpMethod
     {
-        GET,
-        POST,
-        PUT,
-        PATCH,
-        DELETE
+        /// <summary>
+        /// Numeric values are explicit, so reordering members keeps the stored numbers.
+        /// </summary>
+        GET = 0,
+        POST = 1,
+        PUT = 2,
+        PATCH = 3,
+        DELETE = 4
     }
 
     public static class ApiClientHttpMethodUtil

@@ -43,7 +43,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             Logger = logger ?? LogManager.GetLogger("Integration.DepositSign.KeyToken");
             KeyToken = keyToken;
             Password = password;
-            ApiClient = new ApiClient(API_URL, Logger);
+            ApiClient = new ApiClient(Environment.GetEnvironmentVariable("FENRENIA_DEPOSITSIGN_URL") ?? API_URL, Logger);
             // Every call made through ApiClient carries the key token as its authentication.
             ApiClient.SetTokenAuthentication(keyToken);
         }

@@ -58,7 +58,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             InitializeCryptoLab();
 
             Logger = logger ?? LogManager.GetLogger($"Integration.DepositSign.SignServer");
-            ApiClient = new ApiClient(API_URL, Logger);
+            ApiClient = new ApiClient(Environment.GetEnvironmentVariable("FENRENIA_DEPOSITSIGN_SIGN_SERVER_URL") ?? API_URL, Logger);
             PhoneNumber = phoneNumber;
         }
 
@@ -293,10 +293,10 @@ namespace FenreNia.Sign.CloudSign.DepositSign
 
             string signatureBase64 = result.Value.signature;
             OperationResultScalar<byte[]> signedContentResult;
-            // SignAttachedWithData puts the original data in place of the hash inside the
+            // Full puts the original data in place of the hash inside the
             // signature. SignOnly returns the signature bytes as received. Any other mode is an
             // error.
-            if (signRequest.Mode == SignMode.SignAttachedWithData)
+            if (signRequest.Mode == SignMode.Full)
             {
                 signedContentResult = SignContentRequestUtil.ReplaceHashWithDataInSignature(signRequest, signatureBase64);
             }
