@@ -9,6 +9,7 @@ port="${CLOUD_PORT:-8765}"
 mono stubs/CloudSign/bin/Release/net48/CloudSign.exe "$port" "${UPDATE_FOLDER:-stubs/CloudSign/update}" &
 server=$!
 trap 'kill $server' EXIT
+until (echo > "/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.5; done
 export FENRENIA_DEPOSITSIGN_URL="http://127.0.0.1:$port/depositsign/"
 export FENRENIA_DEPOSITSIGN_SIGN_SERVER_URL="http://127.0.0.1:$port/depositsign/sign-server/"
 export FENRENIA_VCHASNO_URL="http://127.0.0.1:$port/vchasno/"
