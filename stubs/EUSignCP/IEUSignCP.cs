@@ -390,7 +390,7 @@ namespace FenreNia.Sign
             byte[] content = null;
             int result = Run(() =>
             {
-                content = StandInCrypto.Verify(signedData, out _);
+                content = StandInCrypto.Verify(signedData);
                 return EU_ERROR_NONE;
             }, EU_ERROR_BAD_SIGNATURE);
 

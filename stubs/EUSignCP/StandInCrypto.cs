@@ -88,7 +88,7 @@ namespace EUSignCP
                 signedData.Certificates,
                 signedData.CRLs,
                 signedData.SignerInfos));
-            Verify(attached, out _);
+            Verify(attached);
             return attached;
         }
 
@@ -96,11 +96,11 @@ namespace EUSignCP
         /// Checks an attached signature against the signer certificate it carries and returns its
         /// content; throws when it does not verify.
         /// </summary>
-        public static byte[] Verify(byte[] signedData, out X509Certificate signer)
+        public static byte[] Verify(byte[] signedData)
         {
             var cms = new CmsSignedData(signedData);
             byte[] content = Asn1OctetString.GetInstance(SignedData.GetInstance(cms.ContentInfo.Content).EncapContentInfo.Content)?.GetOctets() ?? throw new CmsException("no content");
-            signer = GetSigner(cms, 0);
+            X509Certificate signer = GetSigner(cms, 0);
             if (signer == null || !cms.GetSignerInfos().GetSigners().First().Verify(signer))
             {
                 throw new CmsException("signature does not verify");
