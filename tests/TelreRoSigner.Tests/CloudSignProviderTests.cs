@@ -5,6 +5,7 @@ using FenreNia.Properties;
 using FenreNia.Sign.CloudSign;
 using FenreNia.Sign.Data;
 using FenreNia.Utils.SignUtil;
+using Org.BouncyCastle.Cms;
 using Xunit;
 
 namespace TelreRoSigner.Tests
@@ -42,6 +43,7 @@ namespace TelreRoSigner.Tests
             Assert.Equal(("перший", signerCN), TestKeys.ReadSignature(results[0].SignedData));
             Assert.True(results[1].IsSuccess, results[1].StatusMessage);
             Assert.Equal(signerCN, TestKeys.ReadSignature(results[1].SignedData, Encoding.UTF8.GetBytes("другий")).SignerCN);
+            Assert.Null(new CmsSignedData(results[1].SignedData).SignedContent);
         }
 
         [Fact]
@@ -77,6 +79,7 @@ namespace TelreRoSigner.Tests
             Assert.Equal(("однаковий", "Коваленко Олена Іванівна"), TestKeys.ReadSignature(results[0].SignedData));
             Assert.Equal("інший", TestKeys.ReadSignature(results[1].SignedData).Content);
             Assert.Same(results[0], results[2]);
+            await AssertSignsBatchInOrder(provider, "Коваленко Олена Іванівна");
 
             SignedContentResponse detached = await provider.SignAsync(Request("окремо", SignMode.SignOnly));
             Assert.True(detached.IsSuccess, detached.StatusMessage);

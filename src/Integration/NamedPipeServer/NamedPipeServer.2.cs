@@ -34,7 +34,8 @@ namespace Integration.NamedPipeServer
             pipeSecurity.SetAccessRule(new PipeAccessRule(
                 WindowsIdentity.GetCurrent().Name, PipeAccessRights.FullControl, AccessControlType.Allow)
                 );
-            // Any exception, cancellation included, ends the loop and returns without logging.
+            // Any exception, cancellation included, ends the loop and returns; all but a
+            // cancellation are logged.
             try
             {
                 while (true)
@@ -104,8 +105,9 @@ namespace Integration.NamedPipeServer
             catch (TaskCanceledException)
             {
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                _logger.Error(e);
             }
         }
     }

@@ -135,8 +135,10 @@ namespace FenreNia.Integration.NamedPipeServer
             }
             catch (TaskCanceledException)
             { }
-            catch (Exception)
-            { }
+            catch (Exception e)
+            {
+                _logger.Error(e);
+            }
         }
 
     }

@@ -162,8 +162,8 @@ namespace FenreNia.Sign.CloudSign
             }
             catch (Exception ex)
             {
-                // Exceptions are logged but not rethrown. AuthorizationStatus keeps whatever value
-                // it had before, so callers must check IsAuthorized rather than the status text.
+                // Exceptions are logged but not rethrown. Their message becomes the status.
+                AuthorizationStatus = ex.Message;
                 Logger.Error(ex);
             }
             finally

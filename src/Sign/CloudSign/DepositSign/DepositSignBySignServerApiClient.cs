@@ -416,12 +416,14 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     SignedContentResponse response;
                     if (signResult.errorCode == 0)
                     {
-                        // The first index for this hash supplies the data that replaces the hash
-                        // inside the signature.
+                        // The first index for this hash supplies the mode and the data that
+                        // replaces the hash inside the signature, as the single-sign path does.
                         var signRequest = signRequests.ElementAtOrDefault(indexes.First());
                         if (signRequest != null)
                         {
-                            response = SignedContentResponse.From(SignContentRequestUtil.ReplaceHashWithDataInSignature(signRequest, signResult.signature));
+                            response = SignedContentResponse.From(signRequest.Mode == SignMode.SignOnly
+                                ? SignContentRequestUtil.DecodeBase64(signResult.signature)
+                                : SignContentRequestUtil.ReplaceHashWithDataInSignature(signRequest, signResult.signature));
                         }
                         else
                         {
@@ -470,6 +472,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             where TSignRequest : DepositSignSignRequestBase
             where TOperationStatusResponse : DepositSignResponseBase
         {
+            string operationId = null;
             try
             {
                 var acquireRequest = new DepositSignAcquireOperationRequest { clientId = PhoneNumber };
@@ -477,9 +480,10 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     await PerformOperationAsync<DepositSignAcquireOperationRequest, DepositSignAcquireOperationResponse>("acquire-operation-id", acquireRequest);
 
                 // Cancellation is checked before the acquire result, so a cancel wins over an
-                // acquire error.
+                // acquire error. An id acquired before the cancel is still released.
                 if (cancellationToken.IsCancellationRequested)
                 {
+                    operationId = acquireResult.Value?.operationId;
                     return OperationResultScalar<TOperationStatusResponse>.CreateError(Resources.ErrorMessage_OperationCancelledByUser);
                 }
 
@@ -514,7 +518,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     return OperationResultScalar<TOperationStatusResponse>.CreateError($"DepositSign: {acquireResponseErrorMessage}");
                 }
 
-                string operationId = acquireResult.Value.operationId;
+                operationId = acquireResult.Value.operationId;
                 // The sign request must carry the acquired id, and the status and release calls
                 // reuse it.
                 signRequest.operationId = operationId;
@@ -556,10 +560,6 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                 } while (operationResult.IsSuccessful && (operationResult.Value.status < 2) &&
                          (signCheckEndTime > DateTime.UtcNow) && !cancellationToken.IsCancellationRequested);
 
-                // Release runs after polling whatever the outcome, including timeout, cancellation
-                // and a failed status call. Its result is not inspected.
-                await ReleaseOperationAsync(operationId);
-
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return OperationResultScalar<TOperationStatusResponse>.CreateError(Resources.ErrorMessage_OperationCancelledByUser);
@@ -597,10 +597,19 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                 // Any exception thrown in this sequence is returned as an error result.
                 return OperationResultScalar<TOperationStatusResponse>.CreateError(ex);
             }
+            finally
+            {
+                // Release runs once an id was acquired, whatever the outcome, including timeout,
+                // cancellation, a failed call and an exception. Its result is not inspected.
+                if (operationId != null)
+                {
+                    await ReleaseOperationAsync(operationId);
+                }
+            }
         }
 
         /// <summary>
-        /// Hands the operation id back to the server after polling. InternalSignAsync does not
+        /// Hands the operation id back to the server at the end. InternalSignAsync does not
         /// inspect the returned outcome.
         /// </summary>
         private async Task<OperationResultInfo> ReleaseOperationAsync(string operationId)
