@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace FenreNia.Sign.CloudSign
 {
     /// <summary>
-    /// Provider to work with cload keys.
+    /// Provider to work with cloud keys.
     /// </summary>
     public class CloudSignProvider : ISignProvider
     {
@@ -35,7 +35,7 @@ namespace FenreNia.Sign.CloudSign
         /// One shared request for every instance. Signing this fixed phrase proves the key works,
         /// and the certificate is read from the result.
         /// </summary>
-        private static SignContentRequest AuthRequets = new SignContentRequest()
+        private static SignContentRequest AuthRequest = new SignContentRequest()
         {
             Description = "Авторизація TelreRo Signer",
             ContentToSign = StringUtil.ToUtf8Bytes("FenreNia"),
@@ -139,7 +139,7 @@ namespace FenreNia.Sign.CloudSign
                         return;
                     }
                 }
-                SignedContentResponse signed = await cloudSignClient.SignAsync(AuthRequets, token);
+                SignedContentResponse signed = await cloudSignClient.SignAsync(AuthRequest, token);
                 if (signed.IsSuccess == false)
                 {
                     AuthorizationStatus = signed.StatusMessage;

@@ -24,7 +24,7 @@ namespace FenreNia.Sign.Data
         /// <summary>
         /// The library's hash of the content, as the cloud services sign it.
         /// </summary>
-        public static OperationResultScalar<string> GatDataHashBase64String(SignContentRequest request)
+        public static OperationResultScalar<string> GetDataHashBase64String(SignContentRequest request)
         {
             if (request.ContentToSign == null || request.ContentToSign.Length == 0)
             {

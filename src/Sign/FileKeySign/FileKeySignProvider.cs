@@ -72,7 +72,7 @@ namespace FenreNia.Sign.FileKeySign
 					Reset();
 				}
 
-				bool isAutorized = false;
+				bool isAuthorized = false;
 
 				Logger.Trace($"Зчитування сертифікату для даних: {authData}");
 
@@ -136,10 +136,10 @@ namespace FenreNia.Sign.FileKeySign
 					}
 
 					// This local is set inside Task.Run and read after the await.
-					isAutorized = CertificateInfo != null;
+					isAuthorized = CertificateInfo != null;
 				});
 
-				if (isAutorized)
+				if (isAuthorized)
 				{
 					AuthorizationStatus = "Авторизовано";
 					// Authorization also depends on the library reporting a loaded key, so this

@@ -55,7 +55,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
         /// </summary>
         public DepositSignBySignServerApiClient(string phoneNumber, ILogger logger = null)
         {
-            InitializeCryptoLab();
+            InitializeCryptoLib();
 
             Logger = logger ?? LogManager.GetLogger($"Integration.DepositSign.SignServer");
             ApiClient = new ApiClient(Environment.GetEnvironmentVariable("FENRENIA_DEPOSITSIGN_SIGN_SERVER_URL") ?? API_URL, Logger);
@@ -66,7 +66,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
         /// Initialization is process-wide. The early return lets any number of clients be
         /// constructed without initializing twice.
         /// </summary>
-        private void InitializeCryptoLab()
+        private void InitializeCryptoLib()
         {
             if (IEUSignCP.IsInitialized())
             {
@@ -264,7 +264,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                 throw new ArgumentNullException(nameof(signRequest));
             }
 
-            OperationResultScalar<string> hashBase64Result = SignContentRequestUtil.GatDataHashBase64String(signRequest);
+            OperationResultScalar<string> hashBase64Result = SignContentRequestUtil.GetDataHashBase64String(signRequest);
             if (!hashBase64Result.IsSuccessful)
             {
                 return SignedContentResponse.From(OperationResultScalar<byte[]>.CreateError(hashBase64Result));
@@ -352,7 +352,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             for (int i = 0; i < signRequests.Length; i++)
             {
                 SignContentRequest item = signRequests[i];
-                OperationResultScalar<string> hashResult = SignContentRequestUtil.GatDataHashBase64String(item);
+                OperationResultScalar<string> hashResult = SignContentRequestUtil.GetDataHashBase64String(item);
                 if (hashResult.IsSuccessful)
                 {
                     string hash = hashResult.Value;

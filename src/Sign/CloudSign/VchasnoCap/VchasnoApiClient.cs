@@ -58,7 +58,7 @@ namespace FenreNia.Sign.CloudSign.VchasnoCap
             var indexes = new List<int>();
             for (int i = 0; i < requests.Length; i++)
             {
-                OperationResultScalar<string> hashResult = SignContentRequestUtil.GatDataHashBase64String(requests[i]);
+                OperationResultScalar<string> hashResult = SignContentRequestUtil.GetDataHashBase64String(requests[i]);
                 if (hashResult.IsSuccessful)
                 {
                     hashes.Add(hashResult.Value);

@@ -17,7 +17,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign.Data.Sign
         public string operationDescription { get; set; }
 
         /// <summary>
-        /// Base64 hash from GatDataHashBase64String. If hashing fails, the single-sign path returns
+        /// Base64 hash from GetDataHashBase64String. If hashing fails, the single-sign path returns
         /// before this request is built.
         /// </summary>
         public string hash { get; set; }
