@@ -15,15 +15,14 @@ namespace Integration.NamedPipeServer
 
         public string PipeName;
         /// <summary>
-        /// Invoked synchronously despite the constructor parameter name; the listener handles one
-        /// request at a time.
+        /// Invoked synchronously; the listener handles one request at a time.
         /// </summary>
         private Func<SignContentRequest, SignedContentResponse> ProcessMessage;
 
-        public NamedPipeServer(string pipeName, Func<SignContentRequest, SignedContentResponse> messageProcessAsync)
+        public NamedPipeServer(string pipeName, Func<SignContentRequest, SignedContentResponse> processMessage)
         {
             PipeName = pipeName;
-            ProcessMessage = messageProcessAsync;
+            ProcessMessage = processMessage;
         }
 
         public async Task ListenAsync()

@@ -61,15 +61,15 @@ namespace FenreNia.Integration.NamedPipeServer
                             byte[] readBuffer = new byte[16384];
                             // The first byte of the whole message picks the format. It is captured
                             // from the first read only.
-                            byte? zeroByte = null;
+                            byte? firstByte = null;
                             do
                             {
                                 var len = await namedPipeServerStream.ReadAsync(readBuffer, 0, readBuffer.Length);
-                                if (zeroByte == null)
+                                if (firstByte == null)
                                 {
                                     // A zero-length first read records 0, which selects
                                     // single-object parsing.
-                                    zeroByte = len > 0 ? readBuffer[0] : (byte)0;
+                                    firstByte = len > 0 ? readBuffer[0] : (byte)0;
                                 }
                                 _logger.Trace($"Read {len} from stream");
                                 await ms.WriteAsync(readBuffer, 0, len);
@@ -84,7 +84,7 @@ namespace FenreNia.Integration.NamedPipeServer
                                 {
                                     ms.Position = 0;
                                     // '[' (91)
-                                    if ((int?)zeroByte == 91)
+                                    if ((int?)firstByte == 91)
                                     {
                                         var _reqs = await JsonSerializer.DeserializeAsync<SignContentRequest[]>(ms);
                                         mode = SignRequestMode.Extended;
@@ -115,14 +115,14 @@ namespace FenreNia.Integration.NamedPipeServer
                             _logger.Info(
                                 $"{mode} sign request:{Environment.NewLine}{string.Join(Environment.NewLine, reqs.Select((r, i) => $"{i}: {r.ToLogString(true)}"))}");
 
-                            SignedContentResponse[] ress = await ProcessSignRequests(reqs);
+                            SignedContentResponse[] responses = await ProcessSignRequests(reqs);
 
                             _logger.Info(
-                                $"{mode} sign result:{Environment.NewLine}{string.Join(Environment.NewLine, ress.Select((r, i) => $"{i}: {r.ToLogString(true)}"))}");
+                                $"{mode} sign result:{Environment.NewLine}{string.Join(Environment.NewLine, responses.Select((r, i) => $"{i}: {r.ToLogString(true)}"))}");
 
-                            // Single mode replies with only ress[0], mirroring the request shape.
+                            // Single mode replies with only responses[0], mirroring the request shape.
                             // This requires the handler to return at least one response.
-                            byte[] bytes = mode == SignRequestMode.Single ? JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse>(ress[0]) : JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse[]>(ress);
+                            byte[] bytes = mode == SignRequestMode.Single ? JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse>(responses[0]) : JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse[]>(responses);
                             await namedPipeServerStream.WriteAsync(bytes, 0, bytes.Length);
                             // Waits until the client has read the reply before dispose closes the
                             // pipe.
