@@ -3,6 +3,7 @@ using FenreNia.Sign.CloudSign.DepositSign;
 using FenreNia.Sign.CloudSign.VchasnoCap;
 using FenreNia.Sign.Data;
 using FenreNia.Utils;
+using FenreNia.Utils.SignUtil;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -102,7 +103,7 @@ namespace FenreNia.Sign.CloudSign
                 }
                 Logger.Trace($"Зчитування сертифікату для даних: {authData}");
                 ICloudSignClient cloudSignClient = null;
-                if (authData.MediaTypeInfo.TypeIndex == -100)
+                if (authData.MediaTypeInfo.TypeIndex == (int)CloudMediaType.VchasnoCap)
                 {
                     if (authData.Password.NotNullOrEmpty())
                     {
@@ -113,11 +114,11 @@ namespace FenreNia.Sign.CloudSign
                         cloudSignClient = new VchasnoApiClient(authData.ClientId);
                     }
                 }
-                else if (authData.MediaTypeInfo.TypeIndex == -98)
+                else if (authData.MediaTypeInfo.TypeIndex == (int)CloudMediaType.DepositSign_SignServer)
                 {
                     cloudSignClient = new DepositSignBySignServerApiClient(authData.ClientId);
                 }
-                else if (authData.MediaTypeInfo.TypeIndex == -99)
+                else if (authData.MediaTypeInfo.TypeIndex == (int)CloudMediaType.DepositSign_KeyToken)
                 {
                     cloudSignClient = new DepositSignByKeyTokenApiClient(authData.ClientId, authData.Password);
                 }

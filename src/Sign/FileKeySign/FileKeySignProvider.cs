@@ -97,7 +97,7 @@ namespace FenreNia.Sign.FileKeySign
 							out ownerInfo);
 					}
 
-					if (resCode != 0)
+					if (resCode != IEUSignCP.EU_ERROR_NONE)
 					{
 						string message = IEUSignCP.GetErrorDesc(resCode);
 						Logger.Error(message);
@@ -115,7 +115,7 @@ namespace FenreNia.Sign.FileKeySign
 
 					IEUSignCP.EU_CERT_INFO_EX certInfo;
 					resCode = IEUSignCP.GetCertificateInfoEx(ownerInfo.issuer, ownerInfo.serial, out certInfo);
-					if (resCode != 0)
+					if (resCode != IEUSignCP.EU_ERROR_NONE)
 					{
 						var message = IEUSignCP.GetErrorDesc(resCode);
 						Logger.Error(message);
@@ -222,7 +222,7 @@ namespace FenreNia.Sign.FileKeySign
 					throw new NotImplementedException($"Sign mode {request.Mode} is not implemented");
 				}
 
-				if (resCode != 0)
+				if (resCode != IEUSignCP.EU_ERROR_NONE)
 				{
 					return SignedContentResponse.From(
 						OperationResultScalar<byte[]>.CreateEUSignError(resCode));

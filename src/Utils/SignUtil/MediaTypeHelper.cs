@@ -15,7 +15,7 @@ namespace FenreNia.Utils.SignUtil
         public static MediaTypeInfo VchasnoCap = new MediaTypeInfo
         {
             Code = "VchasnoCloud",
-            TypeIndex = -100,
+            TypeIndex = (int)CloudMediaType.VchasnoCap,
             Name = "Вчасно - хмарний підпис",
             IsCloud = true,
             CloudIdFieldName = "Ід. ключа",
@@ -29,7 +29,7 @@ namespace FenreNia.Utils.SignUtil
         public static MediaTypeInfo DepositSign_KeyToken = new MediaTypeInfo
         {
             Code = "DepositSignKeyToken",
-            TypeIndex = -99,
+            TypeIndex = (int)CloudMediaType.DepositSign_KeyToken,
             Name = "DepositSign (Токен ключа)",
             IsCloud = true,
             CloudIdFieldName = "Токен ключа",
@@ -44,7 +44,7 @@ namespace FenreNia.Utils.SignUtil
         public static MediaTypeInfo DepositSign_SignServer = new MediaTypeInfo
         {
             Code = "DepositSignSignServer",
-            TypeIndex = -98,
+            TypeIndex = (int)CloudMediaType.DepositSign_SignServer,
             Name = "DepositSign (Підпис через додаток)",
             IsCloud = true,
             CloudIdFieldName = "Логін (Номер тел.)",

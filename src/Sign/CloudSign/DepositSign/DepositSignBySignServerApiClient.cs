@@ -273,7 +273,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             DepositSignSingleSignRequest singleSignRequest = CreateBaseRequest<DepositSignSingleSignRequest>();
             // The description is shown to the user during approval, and a fixed text replaces a
             // missing one.
-            singleSignRequest.operationDescription = signRequest.Description ?? "TelreRo Signer";
+            singleSignRequest.operationDescription = signRequest.Description ?? CloudSignConstants.DefaultDataDescription;
             singleSignRequest.hash = hashBase64Result.Value;
 
             OperationResultScalar<DepositSignSingleSignOperationStatusResponse> result =
@@ -324,9 +324,9 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                 throw new ArgumentNullException(nameof(signRequests));
             }
 
-            if (signRequests.Length > 250)
+            if (signRequests.Length > CloudSignConstants.MultiSignMaxDatasCount)
             {
-                throw new ArgumentException($"{nameof(signRequests)} maximum length is {250} items!", nameof(signRequests));
+                throw new ArgumentException($"{nameof(signRequests)} maximum length is {CloudSignConstants.MultiSignMaxDatasCount} items!", nameof(signRequests));
             }
 
             // There is one slot per request, index-aligned with signRequests.
@@ -368,7 +368,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     if (!multiSignRequest.hashes.Contains(hash))
                     {
                         multiSignRequest.hashes.Add(hashResult.Value);
-                        multiSignRequest.operationDescriptions.Add(item.Description ?? "TelreRo Signer");
+                        multiSignRequest.operationDescriptions.Add(item.Description ?? CloudSignConstants.DefaultDataDescription);
                     }
 
                     // This placeholder is overwritten when a matching signature arrives; otherwise
@@ -544,7 +544,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
 
                 // The deadline is 300 seconds, the five minutes allowed for the user's approval.
                 // Using UTC keeps local clock shifts from stretching or cutting the wait.
-                var signCheckEndTime = DateTime.UtcNow + TimeSpan.FromSeconds(300);
+                var signCheckEndTime = DateTime.UtcNow.AddTicks(CloudSignConstants.StatusCheckDurationTicks);
 
                 OperationResultScalar<TOperationStatusResponse> operationResult;
                 do
@@ -552,7 +552,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     // The one-second wait comes before every status call, including the first, and
                     // does not observe the token. A cancel is therefore noticed up to a second
                     // plus one request later.
-                    await Task.Delay(1000);
+                    await Task.Delay(CloudSignConstants.CheckDelayMs);
                     var statusRequest = new DepositSignOperationStatusRequest { clientId = PhoneNumber, operationId = operationId };
                     operationResult =
                         await PerformOperationAsync<DepositSignOperationStatusRequest, TOperationStatusResponse>("sign-status", statusRequest);
