@@ -32,16 +32,16 @@ namespace FenreNia.Integration.NamedPipeServer
             Extended
         }
 
-        private static NLog.ILogger _logger = NLog.LogManager.GetLogger("NamedPipeServer");
+        private static ILogger _logger = LogManager.GetLogger("NamedPipeServer");
 
         protected Func<SignContentRequest[], Task<SignedContentResponse[]>> ProcessSignRequests;
 
         public async Task ListenAsync()
         {
-            System.IO.Pipes.PipeSecurity pipeSecurity = new System.IO.Pipes.PipeSecurity();
+            PipeSecurity pipeSecurity = new PipeSecurity();
             // The current Windows account is granted full control. This is the only rule added to
             // the pipe's security.
-            pipeSecurity.SetAccessRule(new System.IO.Pipes.PipeAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().Name, System.IO.Pipes.PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            pipeSecurity.SetAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Name, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             try
             {
@@ -83,12 +83,10 @@ namespace FenreNia.Integration.NamedPipeServer
                                 try
                                 {
                                     ms.Position = 0;
-                                    // '[' (91)
-                                    if ((int?)firstByte == 91)
+                                    if (firstByte == '[')
                                     {
-                                        var _reqs = await JsonSerializer.DeserializeAsync<SignContentRequest[]>(ms);
+                                        reqs = await JsonSerializer.DeserializeAsync<SignContentRequest[]>(ms);
                                         mode = SignRequestMode.Extended;
-                                        reqs = _reqs;
                                     }
                                     else
                                     {
@@ -106,7 +104,7 @@ namespace FenreNia.Integration.NamedPipeServer
                             }
                             else
                             {
-                                _logger.Info($"Empty sign request!");
+                                _logger.Info("Empty sign request!");
                             }
                         }
 
@@ -120,8 +118,8 @@ namespace FenreNia.Integration.NamedPipeServer
                             _logger.Info(
                                 $"{mode} sign result:{Environment.NewLine}{string.Join(Environment.NewLine, responses.Select((r, i) => $"{i}: {r.ToLogString(true)}"))}");
 
-                            // Single mode replies with only responses[0], mirroring the request shape.
-                            // This requires the handler to return at least one response.
+                            // Single mode replies with only responses[0], mirroring the request
+                            // shape. This requires the handler to return at least one response.
                             byte[] bytes = mode == SignRequestMode.Single ? JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse>(responses[0]) : JsonSerializer.SerializeToUtf8Bytes<SignedContentResponse[]>(responses);
                             await namedPipeServerStream.WriteAsync(bytes, 0, bytes.Length);
                             // Waits until the client has read the reply before dispose closes the

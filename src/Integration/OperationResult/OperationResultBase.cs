@@ -1,5 +1,6 @@
 using FenreNia.Utils;
 using System;
+using System.Collections.Generic;
 
 namespace FenreNia.Integration.OperationResult
 {
@@ -12,7 +13,7 @@ namespace FenreNia.Integration.OperationResult
         public OperationStatus Status { get; set; }
 
         public string StatusMessage { get; set; }
-        public System.Collections.Generic.List<string> StatusDetails { get; set; }
+        public List<string> StatusDetails { get; set; }
 
 
         public bool IsSuccessful => Status == OperationStatus.Success;
@@ -42,25 +43,23 @@ namespace FenreNia.Integration.OperationResult
                 return null;
             }
 
-            var result = new T()
+            return new T()
             {
                 Status = OperationStatus.Error,
                 StatusMessage = otherResult.StatusMessage,
                 StatusDetails = otherResult.StatusDetails
             };
-            return result;
         }
 
-        protected static T CreateError<T>(string message, System.Collections.Generic.List<string> details = null)
+        protected static T CreateError<T>(string message, List<string> details = null)
             where T : OperationResultBase, new()
         {
-            var result = new T()
+            return new T()
             {
                 Status = OperationStatus.Error,
                 StatusMessage = message,
                 StatusDetails = details
             };
-            return result;
         }
 
         protected static T CreateError<T>(Exception e, string additionalMessage = null)
@@ -70,12 +69,11 @@ namespace FenreNia.Integration.OperationResult
             // failed\r\nDenied". StatusDetails stays null here.
             var message = additionalMessage == null ? e.Message : additionalMessage + "\r\n" + e.Message;
 
-            var result = new T()
+            return new T()
             {
                 Status = OperationStatus.Error,
                 StatusMessage = message
             };
-            return result;
         }
     }
 }

@@ -16,11 +16,10 @@ namespace FenreNia.Integration.OperationResult
             // A List argument is stored as the same instance, not copied. Other sequences are
             // materialized, and null becomes an empty list, so a successful Value is never null.
             var list = value as List<TDto> ?? value?.ToList() ?? new List<TDto>();
-            var result = new OperationResultList<TDto>() { Status = OperationStatus.Success, Value = list };
-            return result;
+            return new OperationResultList<TDto>() { Status = OperationStatus.Success, Value = list };
         }
 
-        public static OperationResultList<TDto> CreateError(string message, System.Collections.Generic.List<string> details = null)
+        public static OperationResultList<TDto> CreateError(string message, List<string> details = null)
         {
             return CreateError<OperationResultList<TDto>>(message, details);
         }

@@ -17,8 +17,7 @@ namespace FenreNia.Integration.OperationResult
         /// </summary>
         public static OperationResultScalar<TDto> CreateSuccessful(TDto value)
         {
-            var result = new OperationResultScalar<TDto>() { Status = OperationStatus.Success, Value = value };
-            return result;
+            return new OperationResultScalar<TDto>() { Status = OperationStatus.Success, Value = value };
         }
 
         public static OperationResultScalar<TDto> CreateError(string message, List<string> details = null)
@@ -43,7 +42,7 @@ namespace FenreNia.Integration.OperationResult
         public static OperationResultScalar<TDto> CreateEUSignError(int e, List<string> details = null)
         {
             // Same message source as OperationResultInfo.CreateEUSignError.
-            return OperationResultBase.CreateError<OperationResultScalar<TDto>>(IEUSignCP.GetErrorDesc(e), details);
+            return CreateError<OperationResultScalar<TDto>>(IEUSignCP.GetErrorDesc(e), details);
         }
     }
 }

@@ -220,7 +220,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             // The output layout is "Salted__" (8 bytes), then the 8-byte salt, then the
             // ciphertext, as OpenSSL's salted format expects. For example, 16 bytes of ciphertext
             // give 32 bytes before Base64.
-            var combinedData = new byte[(salt.Length + ciphertext.Length + 8)];
+            var combinedData = new byte[salt.Length + ciphertext.Length + 8];
             BlockCopy(Encoding.ASCII.GetBytes("Salted__"), 0, combinedData, 0, 8);
             BlockCopy(salt, 0, combinedData, 8, salt.Length);
             BlockCopy(ciphertext, 0, combinedData, salt.Length + 8, ciphertext.Length);

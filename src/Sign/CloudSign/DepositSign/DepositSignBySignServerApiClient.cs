@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
@@ -57,7 +58,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
         {
             InitializeCryptoLib();
 
-            Logger = logger ?? LogManager.GetLogger($"Integration.DepositSign.SignServer");
+            Logger = logger ?? LogManager.GetLogger("Integration.DepositSign.SignServer");
             ApiClient = new ApiClient(Environment.GetEnvironmentVariable("FENRENIA_DEPOSITSIGN_SIGN_SERVER_URL") ?? API_URL, Logger);
             PhoneNumber = phoneNumber;
         }
@@ -103,7 +104,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             // returns an error instead of throwing.
             if ((response.Value.certificates == null) || (response.Value.certificates.Length < 2))
             {
-                return OperationResultInfo.CreateError($"DepositSign: Сервер повернув некоректну відповідь (certificates)"); ;
+                return OperationResultInfo.CreateError("DepositSign: Сервер повернув некоректну відповідь (certificates)");
             }
 
             // Первый сертифікат - ключа шифрования, второй - ключ подписи
@@ -347,7 +348,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
             // copied to every index that produced it. Example: for three requests where 0 and 2
             // hash alike, hashes gets 2 entries, that hash maps to [0, 2], and one signature fills
             // both slots.
-            var hashIndexes = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<int>>();
+            var hashIndexes = new Dictionary<string, List<int>>();
             var multiSignRequest = CreateBaseRequest<DepositSignMultiSignRequest>();
             for (int i = 0; i < signRequests.Length; i++)
             {
@@ -358,7 +359,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                     string hash = hashResult.Value;
                     if (!hashIndexes.ContainsKey(hash))
                     {
-                        hashIndexes[hash] = new System.Collections.Generic.List<int>();
+                        hashIndexes[hash] = new List<int>();
                     }
 
                     hashIndexes[hashResult.Value].Add(i);
@@ -453,14 +454,12 @@ namespace FenreNia.Sign.CloudSign.DepositSign
         /// </summary>
         private T CreateBaseRequest<T>() where T : DepositSignSignRequestBase, new()
         {
-            var request = new T
+            return new T
             {
                 clientId = PhoneNumber,
                 originatorDescription = "TelreRo",
                 time = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}",
             };
-
-            return request;
         }
 
         /// <summary>
@@ -587,7 +586,7 @@ namespace FenreNia.Sign.CloudSign.DepositSign
                 {
                     // Reaching here with any status other than 2 means the deadline passed while
                     // the operation was still pending.
-                    return OperationResultScalar<TOperationStatusResponse>.CreateError($"DepositSign: Перевищено ліміт очікування");
+                    return OperationResultScalar<TOperationStatusResponse>.CreateError("DepositSign: Перевищено ліміт очікування");
                 }
 
                 return operationResult;
